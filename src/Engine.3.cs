@@ -381,7 +381,7 @@ namespace PrivoRa
             // 4. Old screenshots (>6 months)
             var shots = new CleanupCategory { Name = L.T("צילומי מסך ישנים"), Description = L.T("צילומי מסך מלפני יותר מחצי שנה"), DefaultChecked = false };
             if (scanned != null)
-                foreach (FileEntry fe in scanned.Where(x => x.Kind == MediaKind.Image && x.IsScreenshot && x.BestDate < DateTime.Now.AddMonths(-6)))
+                foreach (FileEntry fe in scanned.Where(x => x.Kind == FileKind.Image && x.IsScreenshot && x.BestDate < DateTime.Now.AddMonths(-6)))
                 { shots.Files.Add(fe.Path); shots.Bytes += fe.Size; }
             cats.Add(shots);
 
