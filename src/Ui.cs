@@ -178,6 +178,8 @@ namespace PrivoRa
             var lv = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, Font = Theme.Base, RightToLeft = L.RtlYes, RightToLeftLayout = L.Rtl, Height = Theme.S(220), BackColor = Theme.Card, ForeColor = Theme.Text };
             for (int i = 0; i + 1 < titleWidthPairs.Length; i += 2)
                 lv.Columns.Add((string)titleWidthPairs[i], Theme.S(Convert.ToInt32(titleWidthPairs[i + 1])));
+            // As wide as its columns, with room for the check boxes and the scroll bar.
+            lv.Width = lv.Columns.Cast<ColumnHeader>().Sum(c => c.Width) + Theme.S(40);
             return lv;
         }
 
