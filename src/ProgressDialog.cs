@@ -21,6 +21,8 @@ namespace PrivoRa
         private readonly object sync = new object();
         private string lastText = "", lastDetail = "";
         private double lastFraction = -1;
+        private string opVerb;
+        private OpProgress op;
         private bool finished;
 
         private ProgressDialog(string title, bool canPause)
@@ -59,20 +61,30 @@ namespace PrivoRa
         /// <summary>fraction 0..1, or -1 when the share is unknown.</summary>
         public void Report(string text, double fraction, string detail = null)
         {
-            lock (sync) { lastText = text ?? ""; lastFraction = fraction; lastDetail = detail ?? ""; }
+            lock (sync) { lastText = text ?? ""; lastFraction = fraction; lastDetail = detail ?? ""; op = null; }
         }
 
-        /// <summary>Files and bytes done so far for a copy, backup or delete.</summary>
+        /// <summary>
+        /// Files and bytes done so far for a copy, backup or delete. The engines keep updating the same
+        /// object while a file streams, so the window reads it afresh on every tick and the bar moves
+        /// within a large file too.
+        /// </summary>
         public void ReportOp(string verb, OpProgress p)
         {
-            double f = p.BytesTotal > 0 ? (double)p.BytesDone / p.BytesTotal : p.Total > 0 ? (double)p.Done / p.Total : -1;
-            Report(verb + " " + p.Done.ToString("N0") + " / " + p.Total.ToString("N0") + "  ·  " + Fmt.Size(p.BytesDone) + " / " + Fmt.Size(p.BytesTotal), f, p.Current);
+            lock (sync) { opVerb = verb; op = p; }
         }
 
         private void ShowReport()
         {
             lock (sync)
             {
+                if (op != null)
+                {
+                    var p = op;
+                    lastFraction = p.BytesTotal > 0 ? (double)p.BytesDone / p.BytesTotal : p.Total > 0 ? (double)p.Done / p.Total : -1;
+                    lastText = opVerb + " " + p.Done.ToString("N0") + " / " + p.Total.ToString("N0") + "  ·  " + Fmt.Size(p.BytesDone) + " / " + Fmt.Size(p.BytesTotal);
+                    lastDetail = p.Current ?? "";
+                }
                 text.Text = lastText;
                 detail.Text = lastDetail;
                 if (lastFraction < 0) bar.Style = ProgressBarStyle.Marquee;
