@@ -246,6 +246,8 @@ namespace PrivoRa
             var result = ProgressDialog.Run(this, L.T("מנקה..."), true, d =>
                 Cleanup.Clean(sel, h, d.Control, p => d.ReportOp(L.T("מנקה"), p)));
             if (result != null) Ui.Info(this, result);
+            // What was cleaned leaves the shared scan too, or the screenshots category would offer it again.
+            AppState.Forget(sel.SelectMany(c => c.Files).Where(p => !System.IO.File.Exists(p)).ToList());
             // The page always analyzes again after a clean, so sizes and checkboxes reflect what
             // is left on disk.
             Analyze();
