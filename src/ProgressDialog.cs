@@ -24,6 +24,7 @@ namespace PrivoRa
         private string opVerb;
         private OpProgress op;
         private bool finished;
+        private volatile bool workEnded;
 
         private ProgressDialog(string title, bool canPause)
         {
@@ -55,7 +56,13 @@ namespace PrivoRa
             cancel = Ui.Button(L.T("ביטול"), "danger", delegate { StopWork(); });
             Ui.Add(s, Ui.Row(cancel, pause));
             Controls.Add(s);
-            timer.Tick += delegate { ShowReport(); };
+            // The window closes itself on its own timer once the work has ended, so the close never
+            // depends on a message posted from the worker thread.
+            timer.Tick += delegate
+            {
+                ShowReport();
+                if (workEnded && !finished) { finished = true; Close(); }
+            };
         }
 
         /// <summary>fraction 0..1, or -1 when the share is unknown.</summary>
@@ -125,7 +132,7 @@ namespace PrivoRa
                         try { result = work(d); }
                         catch (OperationCanceledException) { }
                         catch (Exception ex) { error = ex; }
-                        try { d.BeginInvoke(new Action(() => { d.finished = true; d.Close(); })); } catch { }
+                        d.workEnded = true;
                     });
                     t.IsBackground = true;
                     t.Start();
