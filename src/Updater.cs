@@ -9,7 +9,8 @@ namespace PrivoRa
 {
     /// <summary>
     /// Looks for a newer version at the address in GIGASPARE_UPDATE_URL, a text file whose first line is
-    /// the latest version and whose second is its download page. Without the address nothing is checked.
+    /// the latest version and whose second is its download page ("#" lines are comments). Without the
+    /// address nothing is checked.
     /// </summary>
     public static class Updater
     {
@@ -23,7 +24,7 @@ namespace PrivoRa
                 {
                     string[] lines;
                     using (var wc = new WebClient { Encoding = Encoding.UTF8 })
-                        lines = wc.DownloadString(url).Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
+                        lines = wc.DownloadString(url).Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0 && !x.StartsWith("#")).ToArray();
                     var latest = new Version(lines[0]);
                     string page = lines.Length > 1 ? lines[1] : url;
                     var mine = typeof(Updater).Assembly.GetName().Version;
