@@ -21,7 +21,8 @@ namespace PrivoRa
             get { return (Files ?? new List<FileEntry>()).Where(f => f.Kind == FileKind.Image || f.Kind == FileKind.Video); }
         }
 
-        public static void RaiseChanged() { if (Changed != null) Changed(); }
+        /// <summary>A dropped scan (Files null) is no longer analysed, so the pages ask to scan and analyse again.</summary>
+        public static void RaiseChanged() { if (Files == null) FullyAnalyzed = false; if (Changed != null) Changed(); }
 
         /// <summary>
         /// Scans the chosen folders with progress; false when cancelled. withDefaults adds the default

@@ -313,6 +313,9 @@ namespace PrivoRa
             toOriginal = Ui.Radio(L.T("למקום המקורי (קבצים קיימים לא יידרסו)"), true);
             toOther = Ui.Radio(L.T("לתיקייה אחרת:"), false);
             restoreTo = Ui.TextBox("", 420);
+            // The two sit in different panels, and Windows Forms makes radio buttons exclusive only among siblings.
+            toOriginal.CheckedChanged += (s, e) => { if (toOriginal.Checked) toOther.Checked = false; };
+            toOther.CheckedChanged += (s, e) => { if (toOther.Checked) toOriginal.Checked = false; };
             Ui.Add(tb.Body, toOriginal, true);
             Ui.Add(tb.Body, Ui.Row(toOther, Ui.FolderBox(restoreTo),
                 Ui.Button(L.T("בחר..."), "secondary", (s, e) => { string f = Ui.BrowseFolder(this, L.T("לאן לשחזר?")); if (f != null) { restoreTo.Text = f; toOther.Checked = true; } })), true);
