@@ -106,7 +106,7 @@ namespace PrivoRa
             schedule = Ui.Combo(L.T("ללא גיבוי אוטומטי"), L.T("גיבוי אוטומטי כל יום"), L.T("גיבוי אוטומטי כל שבוע (יום ראשון)"));
             schedule.Width = Theme.S(300);
             schedule.SelectedIndex = settings.BackupSchedule == "daily" ? 1 : settings.BackupSchedule == "weekly" ? 2 : 0;
-            scheduleTime = Ui.TextBox("21:00", 70);
+            scheduleTime = Ui.TextBox(settings.BackupTime, 70);
             Ui.Add(ob.Body, Ui.Row(schedule, Ui.Label(L.T("בשעה")), scheduleTime), true);
             Ui.Add(ob.Body, Ui.Wrap(L.T("הגיבוי האוטומטי רץ ברקע רק כשהיעד מחובר. בסוף תקבל התראה עם התוצאה."), 900, Theme.Small, Theme.Muted), true);
             Ui.Add(backupPanel, ob, true);
@@ -198,13 +198,15 @@ namespace PrivoRa
             st.BackupDest = customDest.Text.Trim();
             st.BackupKeepVersions = keepVersions.Checked;
             string sched = schedule.SelectedIndex == 1 ? "daily" : schedule.SelectedIndex == 2 ? "weekly" : "off";
-            // The scheduler is only touched when the mode changes. If it fails, the stored mode
-            // stays unchanged, so the next save tries again.
-            if (sched != st.BackupSchedule)
+            string time = NormalizeTime(scheduleTime.Text);
+            // The scheduler is only touched when the mode, or the time of a scheduled backup,
+            // changes. If it fails, the stored mode and time stay unchanged, so the next save
+            // tries again.
+            if (sched != st.BackupSchedule || (sched != "off" && time != st.BackupTime))
             {
-                string err = Scheduler.Set("Backup", sched, "/backup", NormalizeTime(scheduleTime.Text));
+                string err = Scheduler.Set("Backup", sched, "/backup", time);
                 if (err != null) Ui.Warn(this, L.T("לא הצלחתי להגדיר גיבוי אוטומטי:\n") + err);
-                else st.BackupSchedule = sched;
+                else { st.BackupSchedule = sched; st.BackupTime = time; }
             }
             st.Save();
         }
@@ -323,8 +325,8 @@ namespace PrivoRa
                 Ui.Button(L.T("שחזר"), "success", (s, e) => DoRestore()),
                 Ui.Button(L.T("בדיקת שחזור (30 קבצים אקראיים)"), "primary", (s, e) =>
                 {
-                    // Resolve also sets loadedBackupRoot, so a restore test can make DoRestore use
-                    // that root too.
+                    // Resolve leaves loadedBackupRoot alone, so testing another location does not
+                    // change the backup that the loaded labels came from.
                     string root = Resolve(); if (root == null) return;
                     Ui.Info(this, ProgressDialog.Run<string>(this, L.T("בודק שחזור..."), false, d => BackupEngine.RestoreTest(root, 30)));
                 }),
@@ -337,13 +339,13 @@ namespace PrivoRa
         {
             string sel = restoreFrom.Text.Trim();
             // Candidates are tried in this order: the folder as typed, then this machine's
-            // subfolder, then every machine's subfolder. The first one holding sources.tsv wins
-            // and becomes loadedBackupRoot.
+            // subfolder, then every machine's subfolder. The first one holding sources.tsv wins;
+            // only LoadBackup makes it loadedBackupRoot.
             var tries = new List<string> { sel, Path.Combine(sel, "PrivoRaBackup", Environment.MachineName) };
             string hs = Path.Combine(sel, "PrivoRaBackup");
             if (Directory.Exists(hs)) tries.AddRange(Directory.GetDirectories(hs));
             foreach (string t in tries)
-                if (File.Exists(Path.Combine(t, "sources.tsv"))) { loadedBackupRoot = t; return t; }
+                if (File.Exists(Path.Combine(t, "sources.tsv"))) return t;
             Ui.Warn(this, L.T("לא נמצא גיבוי של GigaSpare במיקום הזה."));
             return null;
         }
@@ -353,6 +355,7 @@ namespace PrivoRa
             // The label list is cleared only after a backup is found, so a bad path leaves the
             // previous list in place.
             string root = Resolve(); if (root == null) return;
+            loadedBackupRoot = root;
             labels.Items.Clear();
             foreach (var kv in BackupEngine.ReadSources(root))
             {

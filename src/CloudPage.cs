@@ -95,8 +95,10 @@ namespace PrivoRa
                     if (Native.FreeSpace(info.Folder, out free, out total)) Ui.Add(card.Body, Ui.Label(L.T("מקום פנוי בכונן המקומי: ") + Fmt.Size(free), Theme.Small, Theme.Muted));
                     string dest = Path.Combine(info.Folder, L.T("GigaSpare - גיבוי"));
                     // A destination counts as this cloud when it sits under the sync folder; the
-                    // prefix test is case-insensitive because Windows paths are.
-                    bool active = !string.IsNullOrEmpty(S.BackupDest) && S.BackupDest.StartsWith(info.Folder, StringComparison.OrdinalIgnoreCase);
+                    // test ends both at a separator, so a sibling such as "Dropbox (Work)" is not
+                    // under "Dropbox", and is case-insensitive because Windows paths are.
+                    char sep = Path.DirectorySeparatorChar;
+                    bool active = !string.IsNullOrEmpty(S.BackupDest) && (S.BackupDest + sep).StartsWith(info.Folder.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase);
                     // LastBackup of DateTime.MinValue means no backup has run. Only the part of
                     // LastBackupResult before the first '|' is shown.
                     if (active) Ui.Add(card.Body, Ui.Wrap(L.T("זה יעד הגיבוי הנוכחי. ") + (S.LastBackup == DateTime.MinValue ? L.T("עוד לא בוצע גיבוי.") : L.T("גיבוי אחרון: ") + Fmt.DateTime(S.LastBackup) + " · " + S.LastBackupResult.Split('|')[0]), 440, Theme.Base));

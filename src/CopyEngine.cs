@@ -231,7 +231,9 @@ namespace PrivoRa
                         if (File.Exists(it.Source)) { skip++; continue; }   // something is already there
                         Directory.CreateDirectory(Path.GetDirectoryName(it.Source));
                         if (SameVolume(it.Dest, it.Source)) File.Move(it.Dest, it.Source);
-                        else CopyVerified(it.Dest, it.Source, null, null);
+                        // Across volumes the verified copy back completes the move only once the
+                        // destination copy is gone.
+                        else { CopyVerified(it.Dest, it.Source, null, null); File.Delete(it.Dest); }
                     }
                     else if (it.Action == "copy")
                     {

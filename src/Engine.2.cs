@@ -316,6 +316,7 @@ namespace PrivoRa
         public string BackupDest = "";
         public bool BackupKeepVersions = true;
         public string BackupSchedule = "off";
+        public string BackupTime = "21:00";   // HH:mm of the scheduled backup
         public string CleanupReminder = "off";
         public DateTime LastBackup = DateTime.MinValue;
         public string LastBackupResult = "";
@@ -365,6 +366,7 @@ namespace PrivoRa
                             case "BackupDest": s.BackupDest = v; break;
                             case "BackupKeepVersions": s.BackupKeepVersions = v == "1"; break;
                             case "BackupSchedule": s.BackupSchedule = v; break;
+                            case "BackupTime": s.BackupTime = v; break;
                             case "CleanupReminder": s.CleanupReminder = v; break;
                             // Ticks are stored as a raw number; an unparsable value keeps
                             // DateTime.MinValue.
@@ -414,6 +416,7 @@ namespace PrivoRa
             sb.AppendLine("BackupDest=" + BackupDest);
             sb.AppendLine("BackupKeepVersions=" + b(BackupKeepVersions));
             sb.AppendLine("BackupSchedule=" + BackupSchedule);
+            sb.AppendLine("BackupTime=" + BackupTime);
             sb.AppendLine("CleanupReminder=" + CleanupReminder);
             sb.AppendLine("LastBackup=" + LastBackup.Ticks);
             // Line breaks are replaced so the value stays on one line.

@@ -131,11 +131,12 @@ namespace PrivoRa
                         }
                         else if (existed) File.Delete(dst);
                         long live = prog.BytesDone;
-                        string hash = CopyEngine.CopyVerified(fe.Path, dst, ctl, n => { prog.BytesDone += n; });
+                        string hash;
                         // The copy callback adds bytes while the file streams so the bar moves;
-                        // the counter is then reset so the full size is added only once, at line
-                        // 122, whether the copy succeeded or threw.
-                        prog.BytesDone = live;   // הגודל המלא נוסף אחרי הקובץ
+                        // the counter is then reset so the full size is added only once, after
+                        // the file, whether the copy succeeded or threw.
+                        try { hash = CopyEngine.CopyVerified(fe.Path, dst, ctl, n => { prog.BytesDone += n; }); }
+                        finally { prog.BytesDone = live; }   // הגודל המלא נוסף אחרי הקובץ
                         Catalog.Record(fe, hash, dst);
                         if (existed) res.Updated++; else res.New++;
                         res.Bytes += fe.Size;

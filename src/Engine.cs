@@ -80,7 +80,7 @@ namespace PrivoRa
         public static readonly HashSet<string> Videos = Set(".mp4 .mov .3gp .avi .mkv .m4v .wmv .mts .webm");
         public static readonly HashSet<string> Docs = Set(".pdf .doc .docx .xls .xlsx .ppt .pptx .txt .rtf .odt .ods .csv .md");
         public static readonly HashSet<string> Audio = Set(".mp3 .wav .m4a .aac .flac .ogg .wma .opus");
-        public static readonly HashSet<string> Archives = Set(".zip .rar .7z .tar .gz .tez .cab");
+        public static readonly HashSet<string> Archives = Set(".zip .rar .7z .tar .gz .tgz .cab");
         public static readonly HashSet<string> Installers = Set(".exe .msi .msix .appx");
         /// <summary>Formats GDI+ decodes — HEIC/RAW are catalogued but analysis falls back to the shell thumbnail.</summary>
         public static readonly HashSet<string> GdiDecodable = Set(".jpg .jpeg .jfif .png .bmp .gif .tif .tiff");

@@ -116,8 +116,10 @@ namespace PrivoRa {
           RectangleF txr = L.Rtl
             ? new RectangleF(Theme.S(8), 0, b.Width - box - side - Theme.S(16), b.Height)
             : new RectangleF(side + box + Theme.S(8), 0, b.Width - box - side - Theme.S(16), b.Height);
-          e.Graphics.DrawString(glyph, Theme.Icon, br, icr, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
-          e.Graphics.DrawString(title, b.Font, br, txr, L.Format(StringAlignment.Near, StringAlignment.Center));
+          using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+            e.Graphics.DrawString(glyph, Theme.Icon, br, icr, center);
+          using (StringFormat near = L.Format(StringAlignment.Near, StringAlignment.Center))
+            e.Graphics.DrawString(title, b.Font, br, txr, near);
         }
         if (b.Focused) {
           using (Pen fp = new Pen(Theme.Primary)) e.Graphics.DrawRectangle(fp, 2, 2, b.Width - 5, b.Height - 5);
@@ -128,7 +130,9 @@ namespace PrivoRa {
     }
 
     private void BuildSidebar() {
-      // rebuild from scratch: used at startup and when applying settings changes
+      // rebuild from scratch: used at startup and when applying settings changes; the old buttons,
+      // logo and note are disposed, since removing them alone keeps their window handles
+      foreach (Control old in sidebar.Controls.Cast<Control>().ToList()) old.Dispose();
       sidebar.Controls.Clear();
       // Docked controls are laid out from the end of the collection backwards, so adding in
       // reverse keeps the buttons top to bottom in registration order. The logo is added

@@ -17,6 +17,9 @@ namespace PrivoRa
         readonly Dictionary<FileKind, CheckBox> kinds = new Dictionary<FileKind, CheckBox>();
         ListView preview;
         List<JournalItem> plan;
+        // The target folder the plan was built for; the check and the run use it even if the box
+        // was edited since.
+        string planRoot;
         Dictionary<string, FileEntry> planEntries;
         Button runBtn;
 
@@ -169,7 +172,7 @@ namespace PrivoRa
             });
 
             bool move = moveMode.Checked;
-            plan = new List<JournalItem>();
+            plan = new List<JournalItem>(); planRoot = root;
             // Keys are source paths compared case-insensitively, as on Windows paths; a repeated
             // path keeps the last entry.
             planEntries = new Dictionary<string, FileEntry>(StringComparer.OrdinalIgnoreCase);
@@ -215,7 +218,7 @@ namespace PrivoRa
         {
             // PreCheck needs a plan from BuildPlan; an empty plan has nothing to check.
             if (plan == null || plan.Count == 0) { Ui.Info(this, L.T("קודם צריך להציג תצוגה מקדימה.")); return; }
-            var root = target.Text.Trim();
+            var root = planRoot;
             var report = ProgressDialog.Run(this, L.T("בודק לפני ביצוע: מקום פנוי, התנגשויות, קבצים נעולים, הרשאות..."), false,
                 d => CopyEngine.PreCheck(plan, root, d.Control.Cts.Token));
             if (report == null) return;
@@ -228,13 +231,14 @@ namespace PrivoRa
         void Run()
         {
             if (plan == null || plan.Count == 0) return;
-            bool move = moveMode.Checked;
-            if (!Ui.Ask(this, (move ? L.T("להעביר ") : L.T("להעתיק ")) + plan.Count.ToString("N0") + L.T(" קבצים אל\n") + target.Text +
+            // The plan's items decide copy or move, whatever the radio buttons show now.
+            bool move = plan[0].Action == "move";
+            if (!Ui.Ask(this, (move ? L.T("להעביר ") : L.T("להעתיק ")) + plan.Count.ToString("N0") + L.T(" קבצים אל\n") + planRoot +
                 L.T("?\n\nכל קובץ ייבדק אחרי ההעתקה. אפשר להשהות ולעצור בכל שלב."))) return;
 
             // The journal is created before any file operation, so the run is recorded and can
             // later be undone through the journal dialog.
-            var j = Journal.Create("organize", L.T("סידור אל ") + target.Text, plan);
+            var j = Journal.Create("organize", L.T("סידור אל ") + planRoot, plan);
             var report = ProgressDialog.Run(this, L.T("מסדר קבצים..."), true,
                 d => CopyEngine.Execute(j, d.Control, p => d.ReportOp(move ? L.T("מסדר") : L.T("מעתיק"), p)));
             if (report == null) return;
@@ -254,7 +258,7 @@ namespace PrivoRa
                 if (DeleteFlow.Run(this, verified, L.T("מחיקת המקורות אחרי סידור"))) AppState.Forget(verified);
             }
             else if (verified.Count == 0) Ui.Info(this, msg);
-            Ui.OpenPath(target.Text);
+            Ui.OpenPath(planRoot);
             // The cached file list no longer matches the disk after the run, so it is cleared and
             // listeners are notified.
             AppState.Files = null;

@@ -86,9 +86,9 @@ namespace PrivoRa
                 var b = Native.Thumbnail(path, 512);
                 if (b == null) return;
                 // A stale or late result is disposed instead of shown; BeginInvoke can throw once
-                // the handle is gone, which is swallowed.
+                // the handle is gone, and the bitmap is then disposed here.
                 try { BeginInvoke(new Action(() => { if (id == loadId && !IsDisposed) pic.Image = b; else b.Dispose(); })); }
-                catch { }
+                catch { b.Dispose(); }
             });
             thread.IsBackground = true; thread.SetApartmentState(System.Threading.ApartmentState.STA); thread.Start();
         }

@@ -30,7 +30,7 @@ namespace PrivoRa {
             backupSched = Ui.Combo(L.T("כבוי"), L.T("כל יום"), L.T("כל שבוע (יום ראשון)"));
             // Any stored schedule other than daily or weekly, including null, shows as off.
             backupSched.SelectedIndex = s.BackupSchedule == "daily" ? 1 : (s.BackupSchedule == "weekly" ? 2 : 0);
-            backupTime = Ui.TextBox("21:00", 70, true);
+            backupTime = Ui.TextBox(s.BackupTime, 70, true);
             Ui.Add(cs.Body, Ui.Row(Ui.Label(L.T("גיבוי אוטומטי:"), Theme.Bold), backupSched, Ui.Label(L.T("בשעה")), backupTime), true);
             Ui.Add(cs.Body, Ui.Wrap(L.T("הגיבוי האוטומטי משתמש ביעד ובתיקיות שנבחרו במסך 'גיבוי מלא'."), 900, Theme.Small, Theme.Muted), true);
             cleanupSched = Ui.Combo(L.T("כבוי"), L.T("כל שבוע"));
@@ -160,9 +160,9 @@ namespace PrivoRa {
             // so 9:5 pm becomes 21:05.
             DateTime t; string tm = DateTime.TryParse(backupTime.Text, out t) ? t.ToString("HH:mm") : "21:00";
             string res = Scheduler.Set("Backup", sched, "/backup", tm);
-            // The schedule is stored only when Scheduler.Set returns null; otherwise the old value
-            // stays and the message becomes a warning.
-            if (res == null) s.BackupSchedule = sched; else warnings.Add(L.T("גיבוי אוטומטי: ") + res);
+            // The schedule and its time are stored only when Scheduler.Set returns null; otherwise
+            // the old values stay and the message becomes a warning.
+            if (res == null) { s.BackupSchedule = sched; s.BackupTime = tm; } else warnings.Add(L.T("גיבוי אוטומטי: ") + res);
             string cleanSched = cleanupSched.SelectedIndex == 1 ? "weekly" : "off";
             res = Scheduler.Set("CleanupReminder", cleanSched, "/cleanup-reminder", "19:00");
             if (res == null) s.CleanupReminder = cleanSched; else warnings.Add(L.T("תזכורת: ") + res);

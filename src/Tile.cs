@@ -20,7 +20,8 @@ namespace PrivoRa
         {
             base.OnPaint(e);
             using (var b = new SolidBrush(Theme.Muted))
-                e.Graphics.DrawString(subtitle, Theme.Small, b, new RectangleF(Theme.S(8), Height * 0.82f, Width - Theme.S(16), Height * 0.17f), L.Format(StringAlignment.Center, StringAlignment.Near));
+            using (var sf = L.Format(StringAlignment.Center, StringAlignment.Near))
+                e.Graphics.DrawString(subtitle, Theme.Small, b, new RectangleF(Theme.S(8), Height * 0.82f, Width - Theme.S(16), Height * 0.17f), sf);
         }
     }
 }

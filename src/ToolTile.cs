@@ -51,12 +51,13 @@ namespace PrivoRa
             if (hover) bg = ControlPaint.Light(bg, 0.3f);
             // Unfocused tiles draw the accent at alpha 120 of 255, a semi-transparent outline.
             Style.FillCard(g, r, Theme.S(18), bg, border, Focused ? Accent : Color.FromArgb(120, Accent));
-            StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             using (SolidBrush b = new SolidBrush(Accent))
             using (Font big = new Font(Theme.IconBig.FontFamily, Theme.IconBig.Size + 4))
                 g.DrawString(Glyph, big, b, new RectangleF(0, Theme.S(12), Width, Height * 0.5f), sf);
             using (SolidBrush txt = new SolidBrush(Theme.Text))
-                g.DrawString(Text, Theme.Bold, txt, new RectangleF(Theme.S(6), Height * 0.52f, Width - Theme.S(12), Height * 0.45f), L.Format(StringAlignment.Center, StringAlignment.Center));
+            using (StringFormat centered = L.Format(StringAlignment.Center, StringAlignment.Center))
+                g.DrawString(Text, Theme.Bold, txt, new RectangleF(Theme.S(6), Height * 0.52f, Width - Theme.S(12), Height * 0.45f), centered);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace PrivoRa.Tests
@@ -54,6 +55,24 @@ namespace PrivoRa.Tests
             Assert.Equal(1, rep.Copied);
             Assert.Equal("edited after the backup", File.ReadAllText(a));
             Assert.Equal("backed up", File.ReadAllText(Path.Combine(src, "a" + L.T(" (משוחזר)") + ".txt")));
+        }
+
+        [Fact]
+        public void ARestoreGoesToOneDestinationOnly()
+        {
+            bool original = true, other = true;
+            Pages.Run(() =>
+            {
+                using (var page = new BackupPage())
+                {
+                    RadioButton toOriginal = Pages.Get<RadioButton>(page, "toOriginal"), toOther = Pages.Get<RadioButton>(page, "toOther");
+                    toOther.Checked = true; original = toOriginal.Checked;
+                    toOriginal.Checked = true; other = toOther.Checked;
+                }
+            });
+
+            Assert.False(original);
+            Assert.False(other);
         }
 
         [Fact]

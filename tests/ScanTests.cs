@@ -102,7 +102,7 @@ namespace PrivoRa.Tests
                 s.Language = "en"; s.LanguageOfferDeclined = "fr"; s.DarkMode = true; s.LargeFont = true; s.Notifications = false;
                 s.DeleteLimit = 77; s.TypeConfirmAbove = 7; s.BlurThreshold = 12.5; s.DarkThreshold = 33; s.OldYears = 9; s.SimilarDistance = 3;
                 s.ExcludedFolders = new List<string> { "/x/a", "b" }; s.Sources = new List<string> { "/src" }; s.BackupSources = new List<string> { "/b1", "/b2" };
-                s.BackupDest = "/dest"; s.BackupKeepVersions = false; s.BackupSchedule = "weekly"; s.CleanupReminder = "weekly";
+                s.BackupDest = "/dest"; s.BackupKeepVersions = false; s.BackupSchedule = "weekly"; s.BackupTime = "06:30"; s.CleanupReminder = "weekly";
                 s.LastBackup = new DateTime(2026, 1, 2, 3, 4, 5); s.LastBackupResult = "ok\nline"; s.Favorites = new HashSet<string> { "/p.jpg" };
                 s.Save();
 
@@ -116,6 +116,11 @@ namespace PrivoRa.Tests
                     else if (f.Name == "LastBackupResult") Assert.Equal("ok line", got);
                     else Assert.Equal(want, got);
                 }
+
+                // reopened, the settings show the backup time that was saved
+                string shown = null;
+                Pages.Run(() => { using (var page = new SettingsPage()) shown = Pages.Get<System.Windows.Forms.TextBox>(page, "backupTime").Text; });
+                Assert.Equal("06:30", shown);
             }
             finally
             {
