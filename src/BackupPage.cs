@@ -23,7 +23,7 @@ namespace PrivoRa
 
         public BackupPage()
         {
-            Add(Ui.PageHeader("\uE895", L.T("גיבוי ושחזור"), L.T("גיבוי מלא עם שמירת גרסאות קודמות, בדיקה של כל קובץ, שחזור ובדיקת שחזור תקופתית.")));
+            Add(Ui.PageHeader(Glyph.Backup, L.T("גיבוי ושחזור"), L.T("גיבוי מלא עם שמירת גרסאות קודמות, בדיקה של כל קובץ, שחזור ובדיקת שחזור תקופתית.")));
 
             var tabsPanel = Ui.Row();
             foreach (string t in new[] { L.T("גיבוי קבצים ותיקיות"), L.T("שחזור מגיבוי"), L.T("תמונת מערכת מלאה") })
@@ -133,10 +133,10 @@ namespace PrivoRa
                 if (string.Equals(d.Name, sys, StringComparison.OrdinalIgnoreCase)) continue;
                 string vol = ""; try { vol = d.VolumeLabel; } catch { }
                 string path = d.RootDirectory.FullName;
-                AddDest("\uEDA2", Native.ShellName(path) + "\n" + L.T(" · פנוי ").TrimStart(' ', '·') + Fmt.Size(d.AvailableFreeSpace), path);
+                AddDest(Glyph.Drive, Native.ShellName(path) + "\n" + L.T(" · פנוי ").TrimStart(' ', '·') + Fmt.Size(d.AvailableFreeSpace), path);
             }
             foreach (var c in Cloud.Detect().Where(x => x.Installed))
-                AddDest("\uE753", c.Name, Path.Combine(c.Folder, L.T("GigaSpare - גיבוי")), c.Folder);
+                AddDest(Glyph.Cloud, c.Name, Path.Combine(c.Folder, L.T("GigaSpare - גיבוי")), c.Folder);
             if (destList.Controls.Count == 0)
                 destList.Controls.Add(Ui.Wrap(L.T("לא נמצאו דיסקים חיצוניים או תיקיות ענן. חבר דיסק ולחץ 'רענן כוננים', או בחר תיקייה ברשת."), 800, Theme.Base, Theme.Muted));
             // The tiles have just been rebuilt, so the warning is refreshed against the current

@@ -33,7 +33,7 @@ namespace PrivoRa
         void Build()
         {
             PageHelpers.Clear(Content);
-            Add(Ui.PageHeader("\uE753", L.T("ענן וסנכרון"), L.T("גיבוי לענן ולאחסון ברשת, דרך האפליקציות הרשמיות של השירותים.")));
+            Add(Ui.PageHeader(Glyph.Cloud, L.T("ענן וסנכרון"), L.T("גיבוי לענן ולאחסון ברשת, דרך האפליקציות הרשמיות של השירותים.")));
 
             Card guide = Ui.Card(L.T("איך זה עובד ולמה זה בטוח"), null);
             Ui.Add(guide.Body, Ui.Wrap(L.T("• החיבור לחשבון שלך מתבצע באפליקציה הרשמית של השירות (OneDrive, Google Drive, Dropbox, iCloud). היא מתחברת בצורה מאובטחת ומעלה את הקבצים. GigaSpare לא מקבל את הסיסמה שלך ולא מתחבר לחשבון בעצמו.\n")
@@ -48,7 +48,7 @@ namespace PrivoRa
             // External drives
             Color brown = ColorTranslator.FromHtml("#3A3F4B");
             Card drives = Ui.Card(null, null); drives.Accent = brown;
-            Ui.Add(drives.Body, Ui.Brand(L.T("כונן חיצוני או דיסק"), brown, "\uEDA2"));
+            Ui.Add(drives.Body, Ui.Brand(L.T("כונן חיצוני או דיסק"), brown, Glyph.Drive));
             string sysRoot = PageHelpers.SystemRoot;
             // The drive holding Windows is excluded; comparison ignores case because SystemRoot
             // may come back as "c:\" while DriveInfo.Name reports "C:\".
@@ -84,10 +84,10 @@ namespace PrivoRa
             {
                 Color brand = CloudColor(info.Name);
                 Card card = Ui.Card(null, null); card.Accent = brand;
-                Ui.Add(card.Body, Ui.Brand(info.Name, brand, "\uE753"));
+                Ui.Add(card.Body, Ui.Brand(info.Name, brand, Glyph.Cloud));
                 if (info.Installed)
                 {
-                    Ui.Add(card.Body, Ui.Row(Ui.IconLabel("\uE73E", Theme.Success, null), Ui.Label(L.T("מותקן ומחובר במחשב"), Theme.Bold, Theme.Success)));
+                    Ui.Add(card.Body, Ui.Row(Ui.IconLabel(Glyph.Check, Theme.Success, null), Ui.Label(L.T("מותקן ומחובר במחשב"), Theme.Bold, Theme.Success)));
                     Ui.Add(card.Body, Ui.Wrap(L.T("תיקייה: ") + info.Folder, 440, Theme.Small, Theme.Muted));
                     long free, total;
                     // Free space is shown only when the query succeeds; otherwise the line is

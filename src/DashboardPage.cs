@@ -152,10 +152,10 @@ namespace PrivoRa
             };
             var rows = new List<ScanResultForm.Row>
             {
-                mk("\uEB9F", FileTypes.KindName(FileKind.Image), all.Where(f => f.Kind == FileKind.Image)),
-                mk("\uE714", FileTypes.KindName(FileKind.Video), all.Where(f => f.Kind == FileKind.Video)),
+                mk(Glyph.Photo, FileTypes.KindName(FileKind.Image), all.Where(f => f.Kind == FileKind.Image)),
+                mk(Glyph.Video, FileTypes.KindName(FileKind.Video), all.Where(f => f.Kind == FileKind.Video)),
                 mk("\uE896", Origins.Downloads, all.Where(f => f.Path.StartsWith(dl, StringComparison.OrdinalIgnoreCase))),
-                mk("\uE8A5", FileTypes.KindName(FileKind.Document), all.Where(f => f.Kind == FileKind.Document))
+                mk(Glyph.Doc, FileTypes.KindName(FileKind.Document), all.Where(f => f.Kind == FileKind.Document))
             };
 
             // Math.Max turns the -1 "unknown" value into 0 before it is passed to the result form.
@@ -178,7 +178,7 @@ namespace PrivoRa
 
             // צעד ראשון אחד ובהיר
             var ram = new GlowCard();
-            var focH = Ui.Label("\uE74D  " + L.T("קבל עוד זיכרון בבטחה"), new Font("Segoe UI", Theme.H1.Size + 4, FontStyle.Bold), Theme.Text);
+            var focH = Ui.Label(Glyph.Clean + "  " + L.T("קבל עוד זיכרון בבטחה"), new Font("Segoe UI", Theme.H1.Size + 4, FontStyle.Bold), Theme.Text);
             focH.TextAlign = ContentAlignment.MiddleCenter;
             focH.AutoSize = false;
             focH.Height = Theme.S(54);
@@ -200,7 +200,7 @@ namespace PrivoRa
             Ui.Add(ram.Body, sub, true);
 
             // הצעד הברור היחיד בדף הבית
-            var go = new PillButton(L.T("סרוק עכשיו"), "\uE721", Style.Green2, Style.Green1, delegate(object s, EventArgs ev) { SmartScan(); });
+            var go = new PillButton(L.T("סרוק עכשיו"), Glyph.Search, Style.Green2, Style.Green1, delegate(object s, EventArgs ev) { SmartScan(); });
             Ui.Add(ram.Body, go, true);
             Add(ram);
             ShowReclaim(amount, sub, board);
@@ -238,13 +238,13 @@ namespace PrivoRa
             // ארבע גישות ישירות
             var qa = Ui.Grid(4);
             var HEBox = Color.FromArgb(232, 244, 236);
-            Ui.AddToGrid(qa, new ToolTile("\uE74D", L.T("מנקה קבצי זבל"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("space"); }));
-            Ui.AddToGrid(qa, new ToolTile("\uE8C8", L.T("מצא כפולים"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("safeclean"); }));
-            Ui.AddToGrid(qa, new ToolTile("\uEB9F", L.T("נהל תמונות"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("photos"); }));
-            Ui.AddToGrid(qa, new ToolTile("\uE895", L.T("גיבוי"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("backup"); }));
+            Ui.AddToGrid(qa, new ToolTile(Glyph.Clean, L.T("מנקה קבצי זבל"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("space"); }));
+            Ui.AddToGrid(qa, new ToolTile(Glyph.Copy, L.T("מצא כפולים"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("safeclean"); }));
+            Ui.AddToGrid(qa, new ToolTile(Glyph.Photo, L.T("נהל תמונות"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("photos"); }));
+            Ui.AddToGrid(qa, new ToolTile(Glyph.Backup, L.T("גיבוי"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("backup"); }));
             Add(qa);
 
-            var scanBtn = new PillButton(L.T("בדיקה חכמה"), "\uE721", Color.FromArgb(58, 63, 75), Color.FromArgb(22, 24, 29), delegate(object s, EventArgs ev) { SmartScan(); });
+            var scanBtn = new PillButton(L.T("בדיקה חכמה"), Glyph.Search, Color.FromArgb(58, 63, 75), Color.FromArgb(22, 24, 29), delegate(object s, EventArgs ev) { SmartScan(); });
             Add(scanBtn);
 
             // כוננים + גיבוי
@@ -271,7 +271,7 @@ namespace PrivoRa
             var bk = Ui.Card(L.T("מצב הגיבוי"));
             if (settings.LastBackup == DateTime.MinValue)
             {
-                Ui.Add(bk.Body, Ui.Row(Ui.IconLabel("\uE7BA", Theme.Warning), Ui.Label(L.T("עדיין לא בוצע גיבוי"), Theme.Bold, Theme.Warning)), true);
+                Ui.Add(bk.Body, Ui.Row(Ui.IconLabel(Glyph.Warn, Theme.Warning), Ui.Label(L.T("עדיין לא בוצע גיבוי"), Theme.Bold, Theme.Warning)), true);
                 Ui.Add(bk.Body, Ui.Wrap(L.T("מומלץ לגבות לפני כל ניקוי, מחיקה או העברה של קבצים."), 420, Theme.Base, Theme.Muted), true);
             }
             else
@@ -279,7 +279,7 @@ namespace PrivoRa
                 // Success is detected by the stored result text starting with the translated word.
                 // This depends on the result having been saved in the same language.
                 bool ok = settings.LastBackupResult.StartsWith(L.T("הצליח"));
-                Ui.Add(bk.Body, Ui.Row(Ui.IconLabel(ok ? "\uE73E" : "\uE7BA", ok ? Theme.Success : Theme.Warning), Ui.Label(L.T("גיבוי אחרון: ") + Fmt.DateTime(settings.LastBackup), Theme.Bold)), true);
+                Ui.Add(bk.Body, Ui.Row(Ui.IconLabel(ok ? Glyph.Check : Glyph.Warn, ok ? Theme.Success : Theme.Warning), Ui.Label(L.T("גיבוי אחרון: ") + Fmt.DateTime(settings.LastBackup), Theme.Bold)), true);
                 Ui.Add(bk.Body, Ui.Wrap(settings.LastBackupResult, 420, Theme.Small, Theme.Muted), true);
                 // A warning is added once the last backup is more than 7 days old.
                 if ((DateTime.Now - settings.LastBackup).TotalDays > 7)
@@ -325,7 +325,7 @@ namespace PrivoRa
             // simply not shown. Finished, fully undone, empty and delete journals are not counted.
             try { pending = Journal.All().Where(j => !j.Finished && !j.UndoneAll && j.CountPending > 0 && j.Type != "delete").ToList(); } catch { }
             if (pending.Count > 0)
-                Ui.Add(act.Body, Ui.Row(Ui.IconLabel("\uE7BA", Theme.Warning), Ui.Label(pending.Count + L.T(" פעולות לא הסתיימו"), Theme.Bold, Theme.Warning), Ui.Button(L.T("המשך או בטל"), "link", delegate(object s, EventArgs ev) { JournalDialog.Show(this); })), true);
+                Ui.Add(act.Body, Ui.Row(Ui.IconLabel(Glyph.Warn, Theme.Warning), Ui.Label(pending.Count + L.T(" פעולות לא הסתיימו"), Theme.Bold, Theme.Warning), Ui.Button(L.T("המשך או בטל"), "link", delegate(object s, EventArgs ev) { JournalDialog.Show(this); })), true);
             var log = ActionLog.Read(6);
             if (log.Count == 0) Ui.Add(act.Body, Ui.Label(L.T("עדיין אין פעולות."), Theme.Base, Theme.Muted), true);
             // Each entry shows at most the first 16 characters of field 0. Field 2 is cut to 90

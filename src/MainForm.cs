@@ -36,15 +36,15 @@ namespace PrivoRa {
       Controls.Add(sidebar);   // Right in RTL, Left in LTR
 
       // Nav order: working pages first, special tools after.
-      Register("home", L.T("דף ראשי"), "\uE80F", () => new DashboardPage());
-      Register("organize", L.T("סידור חכם"), "\uE8B7", () => new OrganizePage());
-      Register("backup", L.T("גיבוי מלא"), "\uE895", () => new BackupPage());
-      Register("photos", L.T("תמונות"), "\uEB9F", () => new PhotosPage());
-      Register("safeclean", L.T("ניקוי בטוח"), "\uE83D", () => new SafeCleanPage());
-      Register("cloud", L.T("ענן וסנכרון"), "\uE753", () => new CloudPage());
-      Register("space", L.T("עוד זיכרון"), "\uE74D", () => new SpacePage());
-      Register("tools", L.T("כלים מתקדמים"), "\uE90F", () => new ToolsPage());
-      Register("settings", L.T("הגדרות"), "\uE713", () => new SettingsPage());
+      Register("home", L.T("דף ראשי"), Glyph.Home, () => new DashboardPage());
+      Register("organize", L.T("סידור חכם"), Glyph.Folder, () => new OrganizePage());
+      Register("backup", L.T("גיבוי מלא"), Glyph.Backup, () => new BackupPage());
+      Register("photos", L.T("תמונות"), Glyph.Photo, () => new PhotosPage());
+      Register("safeclean", L.T("ניקוי בטוח"), Glyph.Shield, () => new SafeCleanPage());
+      Register("cloud", L.T("ענן וסנכרון"), Glyph.Cloud, () => new CloudPage());
+      Register("space", L.T("עוד זיכרון"), Glyph.Clean, () => new SpacePage());
+      Register("tools", L.T("כלים מתקדמים"), Glyph.Tools, () => new ToolsPage());
+      Register("settings", L.T("הגדרות"), Glyph.Settings, () => new SettingsPage());
       BuildSidebar();
 
       Shown += (s, e) => {
@@ -53,10 +53,10 @@ namespace PrivoRa {
         Navigate(Environment.GetEnvironmentVariable("GIGASPARE_PAGE") ?? "home");
         if (Environment.GetEnvironmentVariable("GIGASPARE_DEMO") == "result")
           BeginInvoke(new Action(() => new ScanResultForm(5476083302L, new List<ScanResultForm.Row> {
-              new ScanResultForm.Row { Glyph = "\uEB9F", Name = FileTypes.KindName(FileKind.Image), Count = 5296, Bytes = 14066017894L },
-              new ScanResultForm.Row { Glyph = "\uE714", Name = FileTypes.KindName(FileKind.Video), Count = 1321, Bytes = 64961380352L },
+              new ScanResultForm.Row { Glyph = Glyph.Photo, Name = FileTypes.KindName(FileKind.Image), Count = 5296, Bytes = 14066017894L },
+              new ScanResultForm.Row { Glyph = Glyph.Video, Name = FileTypes.KindName(FileKind.Video), Count = 1321, Bytes = 64961380352L },
               new ScanResultForm.Row { Glyph = "\uE896", Name = Origins.Downloads, Count = 3034, Bytes = 8804682956L },
-              new ScanResultForm.Row { Glyph = "\uE8A5", Name = FileTypes.KindName(FileKind.Document), Count = 3531, Bytes = 3972844748L } },
+              new ScanResultForm.Row { Glyph = Glyph.Doc, Name = FileTypes.KindName(FileKind.Document), Count = 3531, Bytes = 3972844748L } },
             13710, 121118379622L).ShowDialog(this)));
         Refresh();
         Application.DoEvents();
@@ -261,7 +261,7 @@ namespace PrivoRa {
       // constructor. Adding, removing or reordering a page there means changing both arrays too,
       // or titles and glyphs shift onto the wrong pages.
       string[] titles = { L.T("דף ראשי"), L.T("סידור חכם"), L.T("גיבוי מלא"), L.T("תמונות"), L.T("ניקוי בטוח"), L.T("ענן וסנכרון"), L.T("עוד זיכרון"), L.T("כלים מתקדמים"), L.T("הגדרות") };
-      string[] glyphs = { "\uE80F", "\uE8B7", "\uE895", "\uEB9F", "\uE83D", "\uE753", "\uE74D", "\uE90F", "\uE713" };
+      string[] glyphs = { Glyph.Home, Glyph.Folder, Glyph.Backup, Glyph.Photo, Glyph.Shield, Glyph.Cloud, Glyph.Clean, Glyph.Tools, Glyph.Settings };
       for (int i = 0; i < keys.Count; i++) {
         string k = keys[i];
         Register(k, titles[i], glyphs[i], old[k]);

@@ -35,7 +35,7 @@ public class PhotosPage : Page
         Controls.Add(pane);
         Controls.Add(Content);
         Content.Dock = DockStyle.Top;
-        Add(Ui.PageHeader("\uEB9F", L.T("התמונות שלי"),
+        Add(Ui.PageHeader(Glyph.Photo, L.T("התמונות שלי"),
             L.T("גלריה של כל התמונות והסרטונים בתיקיות שנסרקו. אפשר לסנן, לחפש ולראות פרטים.")));
 
         Card c = Ui.Card(null);

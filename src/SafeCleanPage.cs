@@ -24,7 +24,7 @@ namespace PrivoRa {
             // and the header leave.
             Controls.Add(grid); Controls.Add(pane); Controls.Add(bottom); Controls.Add(Content);
             Content.Dock = DockStyle.Top;
-            Add(Ui.PageHeader("\uE83D", L.T("ניקוי בטוח של תמונות"), L.T("אלה הצעות בלבד, לבדיקה שלך. שום דבר לא נמחק אוטומטית, וכל מחיקה עוברת לסל המיחזור אחרי אישור כפול. הניתוח נעשה במחשב שלך.")));
+            Add(Ui.PageHeader(Glyph.Shield, L.T("ניקוי בטוח של תמונות"), L.T("אלה הצעות בלבד, לבדיקה שלך. שום דבר לא נמחק אוטומטית, וכל מחיקה עוברת לסל המיחזור אחרי אישור כפול. הניתוח נעשה במחשב שלך.")));
             cats = new FlowLayoutPanel { AutoSize = true, FlowDirection = L.Flow, WrapContents = true, BackColor = System.Drawing.Color.Transparent, RightToLeft = RightToLeft.No };
             Add(cats);
             explain = Ui.Wrap("", 1000, Theme.Base, Theme.Muted);

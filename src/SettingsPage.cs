@@ -23,7 +23,7 @@ namespace PrivoRa {
         private ListBox excluded;
         public SettingsPage() {
             AppSettings s = AppSettings.Current;
-            Add(Ui.PageHeader("\uE713", L.T("הגדרות"), L.T("תזמון, התראות, נגישות, פרטיות, הגבלות מחיקה ויומן פעולות.")));
+            Add(Ui.PageHeader(Glyph.Settings, L.T("הגדרות"), L.T("תזמון, התראות, נגישות, פרטיות, הגבלות מחיקה ויומן פעולות.")));
             Add(Ui.Row(Ui.Button(L.T("שמור הגדרות"), "success", delegate { Save(); })));
 
             Card cs = Ui.Card(L.T("תזמון"), null);

@@ -45,7 +45,7 @@ namespace PrivoRa
             // The checkbox map is rebuilt together with the controls. Old entries would still
             // point at disposed checkboxes and would be counted in the donut and in Clean.
             checks.Clear();
-            Add(Ui.PageHeader("\uE74D", L.T("קבל עוד זיכרון במחשב"),
+            Add(Ui.PageHeader(Glyph.Clean, L.T("קבל עוד זיכרון במחשב"),
                 L.T("קבצים מיותרים ובטוחים למחיקה. שום דבר לא נמחק לפני שתסמן ותאשר.")));
 
             var grid = new TableLayoutPanel

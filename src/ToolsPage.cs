@@ -12,20 +12,20 @@ namespace PrivoRa
     {
         public ToolsPage()
         {
-            Add(Ui.PageHeader("\uE90F", L.T("כלים מתקדמים"), L.T("בדיקות, השוואות, דחיסה, הצפנה, דוחות, ושחזור של כל פעולה שבוצעה.")));
+            Add(Ui.PageHeader(Glyph.Tools, L.T("כלים מתקדמים"), L.T("בדיקות, השוואות, דחיסה, הצפנה, דוחות, ושחזור של כל פעולה שבוצעה.")));
             var g = Ui.Grid(4);
-            Ui.AddToGrid(g, new Tile("\uE8C8", L.T("בדיקת כפילויות"), L.T("בכל סוגי הקבצים, בתיקייה לבחירתך"), Theme.Primary, (s, e) => FindDups()));
-            Ui.AddToGrid(g, new Tile("\uE8F0", L.T("השוואת תיקיות"), L.T("מה חסר, מה שונה ומה זהה"), Theme.Primary, (s, e) => CompareFolders()));
-            Ui.AddToGrid(g, new Tile("\uE740", L.T("קבצים גדולים"), L.T("300 הקבצים הגדולים בתיקייה"), Theme.Primary, (s, e) => LargeFiles()));
-            Ui.AddToGrid(g, new Tile("\uE83D", L.T("קבצים חשודים"), L.T("קבצים מוסווים, סיומות כפולות וסקריפטים"), Theme.Danger, (s, e) => SuspiciousFiles()));
-            Ui.AddToGrid(g, new Tile("\uE777", L.T("שחזור והמשך פעולות"), L.T("ביטול סידור, מחיקה או העתקה"), Theme.Success, (s, e) => JournalDialog.Show(this)));
-            Ui.AddToGrid(g, new Tile("\uF012", L.T("דחיסה ל-ZIP"), L.T("דחוס תיקייה לקובץ אחד"), Theme.Warning, (s, e) => Zip()));
-            Ui.AddToGrid(g, new Tile("\uF012", L.T("חילוץ ZIP"), L.T("פתח קובץ ZIP לתיקייה"), Theme.Warning, (s, e) => Unzip()));
-            Ui.AddToGrid(g, new Tile("\uE72E", L.T("הצפנת קובץ"), L.T("AES-256 עם סיסמה"), Theme.Danger, (s, e) => Encrypt()));
-            Ui.AddToGrid(g, new Tile("\uE72E", L.T("פענוח קובץ"), L.T("פתיחת קובץ מוצפן"), Theme.Danger, (s, e) => Decrypt()));
-            Ui.AddToGrid(g, new Tile("\uE9D2", L.T("דוח חכם"), L.T("סיכום נפחים, כפולים וגיבוי"), Theme.Primary, (s, e) => Report()));
-            Ui.AddToGrid(g, new Tile("\uE74D", L.T("סל המיחזור"), L.T("שחזור קבצים שנמחקו"), Theme.Success, (s, e) => Ui.OpenRecycleBin()));
-            Ui.AddToGrid(g, new Tile("\uE71D", L.T("הסרת תוכנות"), L.T("לוח הבקרה של Windows"), Theme.Muted, (s, e) => Ui.OpenUninstall()));
+            Ui.AddToGrid(g, new Tile(Glyph.Copy, L.T("בדיקת כפילויות"), L.T("בכל סוגי הקבצים, בתיקייה לבחירתך"), Theme.Primary, (s, e) => FindDups()));
+            Ui.AddToGrid(g, new Tile(Glyph.Compare, L.T("השוואת תיקיות"), L.T("מה חסר, מה שונה ומה זהה"), Theme.Primary, (s, e) => CompareFolders()));
+            Ui.AddToGrid(g, new Tile(Glyph.Large, L.T("קבצים גדולים"), L.T("300 הקבצים הגדולים בתיקייה"), Theme.Primary, (s, e) => LargeFiles()));
+            Ui.AddToGrid(g, new Tile(Glyph.Shield, L.T("קבצים חשודים"), L.T("קבצים מוסווים, סיומות כפולות וסקריפטים"), Theme.Danger, (s, e) => SuspiciousFiles()));
+            Ui.AddToGrid(g, new Tile(Glyph.Restore, L.T("שחזור והמשך פעולות"), L.T("ביטול סידור, מחיקה או העתקה"), Theme.Success, (s, e) => JournalDialog.Show(this)));
+            Ui.AddToGrid(g, new Tile(Glyph.Zip, L.T("דחיסה ל-ZIP"), L.T("דחוס תיקייה לקובץ אחד"), Theme.Warning, (s, e) => Zip()));
+            Ui.AddToGrid(g, new Tile(Glyph.Zip, L.T("חילוץ ZIP"), L.T("פתח קובץ ZIP לתיקייה"), Theme.Warning, (s, e) => Unzip()));
+            Ui.AddToGrid(g, new Tile(Glyph.Lock, L.T("הצפנת קובץ"), L.T("AES-256 עם סיסמה"), Theme.Danger, (s, e) => Encrypt()));
+            Ui.AddToGrid(g, new Tile(Glyph.Lock, L.T("פענוח קובץ"), L.T("פתיחת קובץ מוצפן"), Theme.Danger, (s, e) => Decrypt()));
+            Ui.AddToGrid(g, new Tile(Glyph.Report, L.T("דוח חכם"), L.T("סיכום נפחים, כפולים וגיבוי"), Theme.Primary, (s, e) => Report()));
+            Ui.AddToGrid(g, new Tile(Glyph.Recycle, L.T("סל המיחזור"), L.T("שחזור קבצים שנמחקו"), Theme.Success, (s, e) => Ui.OpenRecycleBin()));
+            Ui.AddToGrid(g, new Tile(Glyph.Apps, L.T("הסרת תוכנות"), L.T("לוח הבקרה של Windows"), Theme.Muted, (s, e) => Ui.OpenUninstall()));
             Add(g);
         }
 
