@@ -43,12 +43,12 @@ namespace PrivoRa
             Add(guide);
 
             TableLayoutPanel grid = Ui.Grid(2);
-            AppSettings S = AppSettings.Current;
+            AppSettings settings = AppSettings.Current;
 
             // External drives
-            Color brown = ColorTranslator.FromHtml("#3A3F4B");
-            Card drives = Ui.Card(null, null); drives.Accent = brown;
-            Ui.Add(drives.Body, Ui.Brand(L.T("כונן חיצוני או דיסק"), brown, Glyph.Drive));
+            Color driveColor = ColorTranslator.FromHtml("#3A3F4B");
+            Card drives = Ui.Card(null, null); drives.Accent = driveColor;
+            Ui.Add(drives.Body, Ui.Brand(L.T("כונן חיצוני או דיסק"), driveColor, Glyph.Drive));
             string sysRoot = PageHelpers.SystemRoot;
             // The drive holding Windows is excluded; comparison ignores case because SystemRoot
             // may come back as "c:\" while DriveInfo.Name reports "C:\".
@@ -98,10 +98,10 @@ namespace PrivoRa
                     // test ends both at a separator, so a sibling such as "Dropbox (Work)" is not
                     // under "Dropbox", and is case-insensitive because Windows paths are.
                     char sep = Path.DirectorySeparatorChar;
-                    bool active = !string.IsNullOrEmpty(S.BackupDest) && (S.BackupDest + sep).StartsWith(info.Folder.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase);
+                    bool active = !string.IsNullOrEmpty(settings.BackupDest) && (settings.BackupDest + sep).StartsWith(info.Folder.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase);
                     // LastBackup of DateTime.MinValue means no backup has run. Only the part of
                     // LastBackupResult before the first '|' is shown.
-                    if (active) Ui.Add(card.Body, Ui.Wrap(L.T("זה יעד הגיבוי הנוכחי. ") + (S.LastBackup == DateTime.MinValue ? L.T("עוד לא בוצע גיבוי.") : L.T("גיבוי אחרון: ") + Fmt.DateTime(S.LastBackup) + " · " + S.LastBackupResult.Split('|')[0]), 440, Theme.Base));
+                    if (active) Ui.Add(card.Body, Ui.Wrap(L.T("זה יעד הגיבוי הנוכחי. ") + (settings.LastBackup == DateTime.MinValue ? L.T("עוד לא בוצע גיבוי.") : L.T("גיבוי אחרון: ") + Fmt.DateTime(settings.LastBackup) + " · " + settings.LastBackupResult.Split('|')[0]), 440, Theme.Base));
                     // Local copy captured by the Open button handler.
                     string folder = info.Folder;
                     Ui.Add(card.Body, Ui.Row(Ui.BrandButton(L.T("גבה לענן הזה"), brand, (s, e) => Main.PageOf<BackupPage>("backup").SetDestination(dest)),

@@ -82,7 +82,7 @@ namespace PrivoRa
             var files = AppState.Files;
             var t = new System.Threading.Thread(delegate()
             {
-                bool os = Native.BeginBackground();
+                bool bg = Native.BeginBackground();
                 // If the analysis fails, the estimate becomes 0 rather than staying -1. The
                 // dashboard then shows the "clean" state instead of waiting forever.
                 try
@@ -95,7 +95,7 @@ namespace PrivoRa
                 finally
                 {
                     // EndBackground is called only when BeginBackground reported success.
-                    if (os) Native.EndBackground();
+                    if (bg) Native.EndBackground();
                     // The flag is cleared in finally, so a failed run never blocks later
                     // estimates.
                     reclaimRunning = false;
@@ -208,12 +208,12 @@ namespace PrivoRa
             // מדי מצב
             var gr = Ui.Grid(2);
             var gRam = new Gauge { Title = L.T("זיכרון (RAM)"), Caption = L.T("בשימוש") };
-            long tr, fr;
-            if (Native.Ram(out tr, out fr))
+            long ramUsed, ramTotal;
+            if (Native.Ram(out ramUsed, out ramTotal))
             {
                 // If the query fails, the gauge gets -1 instead of a ratio.
-                gRam.Value = (double)tr / fr;
-                gRam.Detail = Fmt.Size(tr) + " / " + Fmt.Size(fr);
+                gRam.Value = (double)ramUsed / ramTotal;
+                gRam.Detail = Fmt.Size(ramUsed) + " / " + Fmt.Size(ramTotal);
             }
             else gRam.Value = -1;
 
@@ -237,11 +237,11 @@ namespace PrivoRa
 
             // ארבע גישות ישירות
             var qa = Ui.Grid(4);
-            var HEBox = Color.FromArgb(232, 244, 236);
-            Ui.AddToGrid(qa, new ToolTile(Glyph.Clean, L.T("מנקה קבצי זבל"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("space"); }));
-            Ui.AddToGrid(qa, new ToolTile(Glyph.Copy, L.T("מצא כפולים"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("safeclean"); }));
-            Ui.AddToGrid(qa, new ToolTile(Glyph.Photo, L.T("נהל תמונות"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("photos"); }));
-            Ui.AddToGrid(qa, new ToolTile(Glyph.Backup, L.T("גיבוי"), Theme.Primary, HEBox, delegate(object s, EventArgs ev) { Main.Navigate("backup"); }));
+            var tint = Color.FromArgb(232, 244, 236);
+            Ui.AddToGrid(qa, new ToolTile(Glyph.Clean, L.T("מנקה קבצי זבל"), Theme.Primary, tint, delegate(object s, EventArgs ev) { Main.Navigate("space"); }));
+            Ui.AddToGrid(qa, new ToolTile(Glyph.Copy, L.T("מצא כפולים"), Theme.Primary, tint, delegate(object s, EventArgs ev) { Main.Navigate("safeclean"); }));
+            Ui.AddToGrid(qa, new ToolTile(Glyph.Photo, L.T("נהל תמונות"), Theme.Primary, tint, delegate(object s, EventArgs ev) { Main.Navigate("photos"); }));
+            Ui.AddToGrid(qa, new ToolTile(Glyph.Backup, L.T("גיבוי"), Theme.Primary, tint, delegate(object s, EventArgs ev) { Main.Navigate("backup"); }));
             Add(qa);
 
             var scanBtn = new PillButton(L.T("בדיקה חכמה"), Glyph.Search, Color.FromArgb(58, 63, 75), Color.FromArgb(22, 24, 29), delegate(object s, EventArgs ev) { SmartScan(); });

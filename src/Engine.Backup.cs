@@ -112,8 +112,8 @@ namespace PrivoRa
                         // קובץ שכבר בגיבוי אך לא רשום בקטלוג: מאמתים מול המקור ורושמים
                         if (!Catalog.IsBackedUp(fe) && fe.Size < 200L << 20)
                         {
-                            string src512 = Hasher.Sha256File(fe.Path);
-                            if (src512 == Hasher.Sha256File(dst)) Catalog.Record(fe, src512, dst);
+                            string sha = Hasher.Sha256File(fe.Path);
+                            if (sha == Hasher.Sha256File(dst)) Catalog.Record(fe, sha, dst);
                         }
                     }
                     else
@@ -396,7 +396,7 @@ namespace PrivoRa
         // Frees only what the user checked - permanent categories are deleted directly, the rest goes through SafeDelete
         public static string Clean(IList<CleanupCategory> cats, IntPtr owner, OpControl ctl, Action<OpProgress> progress)
         {
-            long freedRecoverable = 0; int n = 0, skipped = 0;
+            long freed = 0; int n = 0, skipped = 0;
             var reversible = new List<string>();
             foreach (var c in cats)
             {
@@ -406,7 +406,7 @@ namespace PrivoRa
                 if (!c.Permanent) { reversible.AddRange(c.Files); continue; }
                 foreach (string f in c.Files)
                 {
-                    try { long sz = new FileInfo(f).Length; File.Delete(f); freedRecoverable += sz; n++; }
+                    try { long sz = new FileInfo(f).Length; File.Delete(f); freed += sz; n++; }
                     catch { skipped++; }
                 }
             }
@@ -418,9 +418,9 @@ namespace PrivoRa
                 // The size is read before emptying because afterwards it would be zero. It is
                 // counted only if emptying reports success.
                 long recBefore = Native.RecycleBinSize(out recCount);
-                if (Native.EmptyRecycleBin(owner)) { freedRecoverable += recBefore; extra += L.T("\nסל המיחזור רוקן."); }
+                if (Native.EmptyRecycleBin(owner)) { freed += recBefore; extra += L.T("\nסל המיחזור רוקן."); }
             }
-            string result = L.T("נמחקו ") + n + L.T(" קבצים זמניים (") + Fmt.Size(freedRecoverable) + L.T("). דולגו ") + skipped + L.T(" קבצים שבשימוש.") + extra;
+            string result = L.T("נמחקו ") + n + L.T(" קבצים זמניים (") + Fmt.Size(freed) + L.T("). דולגו ") + skipped + L.T(" קבצים שבשימוש.") + extra;
             ActionLog.Write(L.T("עוד זיכרון"), result.Replace("\n", " | "));
             return result;
         }

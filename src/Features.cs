@@ -250,8 +250,8 @@ namespace PrivoRa
         }
         public static string Set(string name, string frequency, string exeArgs, string time)
         {
-            const string path = "GigaSpare";
-            string task = "\"" + path + "\\" + name + "\"";
+            const string folder = "GigaSpare";
+            string task = "\"" + folder + "\\" + name + "\"";
             // Turning scheduling off deletes the task and ignores the delete result, so a missing
             // task is not reported as an error.
             if (frequency == "off") { Run("/Delete /TN " + task + " /F"); return null; }
