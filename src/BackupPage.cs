@@ -163,7 +163,7 @@ namespace PrivoRa
                 bool sel = string.Equals(b.Name, customDest.Text.Trim(), StringComparison.OrdinalIgnoreCase);
                 b.FlatAppearance.BorderColor = sel ? Theme.Primary : Theme.Border;
                 b.FlatAppearance.BorderSize = sel ? 2 : 1;
-                b.BackColor = sel ? ColorTranslator.FromHtml(AppSettings.Current.DarkMode ? "#1D3B2B" : "#E8F4EC") : Theme.Card;
+                b.BackColor = sel ? Theme.SidebarActive : Theme.Card;
             }
         }
         private void CheckDest()
@@ -341,7 +341,7 @@ namespace PrivoRa
             // Candidates are tried in this order: the folder as typed, then this machine's
             // subfolder, then every machine's subfolder. The first one holding sources.tsv wins;
             // only LoadBackup makes it loadedBackupRoot.
-            var tries = new List<string> { sel, Path.Combine(sel, "PrivoRaBackup", Environment.MachineName) };
+            var tries = new List<string> { sel, BackupEngine.Root(sel) };
             string hs = Path.Combine(sel, "PrivoRaBackup");
             if (Directory.Exists(hs)) tries.AddRange(Directory.GetDirectories(hs));
             foreach (string t in tries)

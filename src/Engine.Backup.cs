@@ -70,7 +70,7 @@ namespace PrivoRa
             File.WriteAllLines(System.IO.Path.Combine(root, "sources.tsv"), labels.Select(kv => kv.Value + "\t" + kv.Key).ToArray(), new UTF8Encoding(true));
 
             // קבצי חלקי העתקה יתומים (נפילה באמצע) – מנקים לפני שסופרים
-            try { foreach (string pt in Directory.EnumerateFiles(cur, "*.hsp-partial", System.IO.SearchOption.AllDirectories)) File.Delete(pt); } catch { }
+            try { foreach (string pt in Directory.EnumerateFiles(cur, "*" + CopyEngine.PartialSuffix, System.IO.SearchOption.AllDirectories)) File.Delete(pt); } catch { }
 
             var prog = new OpProgress { Current = L.T("סורק קבצים...") };
             if (progress != null) progress(prog);
@@ -185,7 +185,7 @@ namespace PrivoRa
                 foreach (string f in Directory.EnumerateFiles(src, "*", System.IO.SearchOption.AllDirectories))
                 {
                     // Leftover partial copy files from an interrupted backup are never restored.
-                    if (f.EndsWith(".hsp-partial")) continue;
+                    if (f.EndsWith(CopyEngine.PartialSuffix)) continue;
                     string rel = f.Substring(src.Length).TrimStart('\\', '/');
                     string dst = System.IO.Path.Combine(target, rel);
                     long size = 0; try { size = new FileInfo(f).Length; } catch { }
@@ -220,7 +220,7 @@ namespace PrivoRa
             string cur = System.IO.Path.Combine(backupRoot, "current");
             if (!Directory.Exists(cur)) return L.T("לא נמצא גיבוי בתיקייה הזו.");
             var map = ReadSources(backupRoot);
-            var all = Directory.EnumerateFiles(cur, "*", System.IO.SearchOption.AllDirectories).Where(f => !f.EndsWith(".hsp-partial")).ToList();
+            var all = Directory.EnumerateFiles(cur, "*", System.IO.SearchOption.AllDirectories).Where(f => !f.EndsWith(CopyEngine.PartialSuffix)).ToList();
             if (all.Count == 0) return L.T("הגיבוי ריק.");
             var rnd = new Random();
             int ok = 0, gone = 0, changed = 0, bad = 0;

@@ -217,7 +217,7 @@ namespace PrivoRa
                         foreach (var fi in dir.EnumerateFiles())
                         {
                             if ((fi.Attributes & FileAttributes.Hidden) != 0 && (fi.Attributes & FileAttributes.System) != 0) continue;
-                            if (fi.Name.EndsWith(".hsp-partial", StringComparison.OrdinalIgnoreCase)) continue;
+                            if (fi.Name.EndsWith(CopyEngine.PartialSuffix, StringComparison.OrdinalIgnoreCase)) continue;
                             if (fi.Name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
                             if (fi.Name.Equals("thumbs.db", StringComparison.OrdinalIgnoreCase)) continue;
 
