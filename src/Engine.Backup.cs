@@ -18,7 +18,7 @@ using Microsoft.VisualBasic.FileIO;
 
 namespace PrivoRa
 {
-    // ── גיבוי ושחזור – גבייה מצטברת, עם כל גרסה שקבצים ישנים ────────────
+    // ── גיבוי ושחזור – גיבוי מצטבר, עם הגרסאות הקודמות של קבצים שהשתנו ──
     public static class BackupEngine
     {
         public static string Root(string dest) { return System.IO.Path.Combine(dest, "PrivoRaBackup", Environment.MachineName); }
@@ -214,7 +214,7 @@ namespace PrivoRa
             return map;
         }
 
-        // בדיקת שחזור: דוגמים קבצים מהגיבוי וממשנים - זהים, או שהמקור נמחק/השתנה מאז (גם זה בסדר)
+        // בדיקת שחזור: דוגמים קבצים מהגיבוי ומשווים למקור - זהים, או שהמקור נמחק/השתנה מאז (גם זה בסדר)
         public static string RestoreTest(string backupRoot, int sample)
         {
             string cur = System.IO.Path.Combine(backupRoot, "current");
@@ -264,7 +264,7 @@ namespace PrivoRa
         public bool Installed { get { return !string.IsNullOrEmpty(Folder) && Directory.Exists(Folder); } }
     }
 
-    // ── דיסקים – יכול לתלות על רשת לא זמינה, אז הקריאה רצה עם תזמון ──────
+    // ── דיסקים – עלול להיתקע על רשת לא זמינה, אז הבדיקה רצה עם הגבלת זמן ──
     public static class Drives
     {
         static readonly object Lock = new object();
@@ -291,7 +291,7 @@ namespace PrivoRa
             }
         }
 
-        // Directory.Exists בלי להיתקע על יחסה רשת או על דיסק שלא זמין - מרצים עם תזמון ולא מגיעים לשם
+        // Directory.Exists בלי להיתקע על כונן רשת או על דיסק שלא זמין - מריצים עם הגבלת זמן, ואם היא עוברת מוותרים
         public static bool ExistsQuick(string path, int ms = 2000)
         {
             if (string.IsNullOrEmpty(path)) return false;
@@ -426,7 +426,7 @@ namespace PrivoRa
         }
     }
 
-    // ── השוואת תיקיות (נקודה 44) ─────────────────────────────────────────
+    // ── השוואת תיקיות ─────────────────────────────────────────
     public class CompareResult
     {
         public int Same;

@@ -293,7 +293,7 @@ namespace PrivoRa
         }
     }
 
-    /// Settings are stored in %LOCALAPPDATA%\GigaSpare\settings.ini.
+    /// Settings are stored in %LOCALAPPDATA%\ZalvoDor\settings.ini.
     public class AppSettings
     {
         public string Language;           // null = not chosen yet
@@ -432,7 +432,7 @@ namespace PrivoRa
         public static AppSettings Current = Load();
     }
 
-    /// Writes what the program is doing to %LOCALAPPDATA%\GigaSpare\debug.log — for the next time the window stops responding.
+    /// Writes what the program is doing to %LOCALAPPDATA%\ZalvoDor\debug.log — for the next time the window stops responding.
     public static class AppDiag
     {
         private static readonly object Lock = new object();
