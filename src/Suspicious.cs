@@ -29,9 +29,9 @@ namespace PrivoRa
                 // file open; an unreadable file is not flagged.
                 try { using (var fs = new FileStream(e.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) if (fs.Read(b, 0, 4) < 4) return null; }
                 catch { return null; }
-                if (b[0] == (byte)'M' && b[1] == (byte)'Z') return L.T("מוסווה: השם אומר תמונה או מסמך, אבל התוכן הוא תוכנה");
-                if (b[0] == 0x7F && b[1] == (byte)'E' && b[2] == (byte)'L' && b[3] == (byte)'F') return L.T("מוסווה: השם אומר תמונה או מסמך, אבל התוכן הוא תוכנה");
-                if (b[0] == (byte)'P' && b[1] == (byte)'K' && b[2] == 3 && b[3] == 4) return L.T("מוסווה: השם אומר תמונה או מסמך, אבל התוכן הוא חבילה או אפליקציה");
+                if (b[0] == 'M' && b[1] == 'Z') return L.T("מוסווה: השם אומר תמונה או מסמך, אבל התוכן הוא תוכנה");
+                if (b[0] == 0x7F && b[1] == 'E' && b[2] == 'L' && b[3] == 'F') return L.T("מוסווה: השם אומר תמונה או מסמך, אבל התוכן הוא תוכנה");
+                if (b[0] == 'P' && b[1] == 'K' && b[2] == 3 && b[3] == 4) return L.T("מוסווה: השם אומר תמונה או מסמך, אבל התוכן הוא חבילה או אפליקציה");
             }
             // Scripts are checked after the disguise test so a disguised file gets the more
             // specific message.
